@@ -1,0 +1,66 @@
+using VALRELIO.Runtime.Core.Databases;
+using VALRELIO.Runtime.NamedSql.Bindings;
+using Ibatis.DataMapper;
+using Ibatis.DataMapper.Configuration;
+using Ibatis.DataMapper.MappedStatements;
+using Ibatis.DataMapper.Model;
+using Ibatis.DataMapper.Session;
+
+namespace VALRELIO.Runtime.NamedSql.Ibatis
+{
+    /// <summary>
+    /// 使用强类型接口调用Sql映射文件中的SqlStatement，为强类型映射工厂实现。
+    /// </summary>
+    internal class NamedSqlMappingFactory : IMapperFactory, IDataMapperAccessor, INamedSqlMappingFactory
+    {
+        private readonly DefaultMapperFactory _defaultMapperFactory = null;
+
+        private IGTPDbProvider _provider;
+
+        public NamedSqlMappingFactory(DefaultMapperFactory defaultMapperFactory, IGTPDbProvider provider,
+            IConfigurationEngine engine)
+        {
+            _defaultMapperFactory = defaultMapperFactory;
+            this._provider = provider;
+        }
+
+        TInterface IMapperFactory.GetMapper<TInterface>()
+        {
+            IModelStore modelStore = (_defaultMapperFactory.DataMapper as IModelStoreAccessor).ModelStore;
+            ISessionFactory sessionFactory = modelStore.SessionFactory;
+            return SqlStatementMappingInterceptor.Interceptor<TInterface>(this, sessionFactory, _provider);
+        }
+
+        IDataMapper IDataMapperAccessor.DataMapper
+        {
+            get { return _defaultMapperFactory.DataMapper; }
+        }
+
+        public TInterface GetStrongTypedSqlStatement<TInterface>()
+        {
+            return (this as IMapperFactory).GetMapper<TInterface>();
+        }
+
+
+        public ISqlStatementExecutor GetExecutor(string sqlId)
+        {
+            ISessionFactory sessionFactory = null;
+            IModelStore modelStore = (_defaultMapperFactory.DataMapper as IModelStoreAccessor).ModelStore;
+            IMappedStatement statement = modelStore.GetMappedStatement(sqlId);
+            sessionFactory = modelStore.SessionFactory;
+
+            return new SqlStatementExecutor(sessionFactory, _provider, statement);
+        }
+
+
+        public ISessionFactory SessionFactory
+        {
+            get
+            {
+                IModelStore modelStore = (_defaultMapperFactory.DataMapper as IModelStoreAccessor).ModelStore;
+                ISessionFactory sessionFactory = modelStore.SessionFactory;
+                return sessionFactory;
+            }
+        }
+    }
+}
