@@ -648,7 +648,10 @@ namespace VALRELIO.Runtime.DataService
                     else
                     {
                         newMaxId = initId + ((count == 1) ? _poolSize : count);
-                        _maxId = newMaxId;
+                        if (count == 1)
+                            _maxId = newMaxId;
+                        else
+                            result = initId + 1;
                         Insert(newMaxId);
                     }
                     if (count == 1)

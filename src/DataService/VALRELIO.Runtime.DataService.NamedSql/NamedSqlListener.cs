@@ -6,6 +6,7 @@ using VALRELIO.Runtime.Core;
 using VALRELIO.Runtime.DataService.Diagnostics;
 using VALRELIO.Runtime.Diagnostics;
 using VALRELIO.Runtime.GSql.Diagnostics;
+using VALRELIO.Runtime.NamedSql.Ibatis;
 
 namespace VALRELIO.Runtime.NamedSql
 {

@@ -81,7 +81,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                 }
                 return null;
             }
-            string connString = provider.ConnectionString;
+            string connString = GetGSqlConnection(provider);
             var result = _default.GetCachedNamedSqlFactory(connString);
             if (result != null)
             {
@@ -94,7 +94,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         private INamedSqlMappingFactory GetCachedNamedSqlFactory(string nativeConnString)
         {
             INamedSqlMappingFactory factory = null;
-            if (!_factories.TryGetValue(nativeConnString, out factory))
+            if (_factories.TryGetValue(nativeConnString, out factory))
             {
                 return factory;
             }
