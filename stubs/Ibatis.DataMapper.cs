@@ -466,7 +466,7 @@ namespace Ibatis.DataMapper.MappedStatements
             DataSet dataSet = new DataSet();
             using (IDataReader reader = GetDbCommand(session, parameterObject).ExecuteReader())
             {
-                dataSet.Load(reader, LoadOption.OverwriteChanges, tableNames);
+                dataSet.Load(reader, LoadOption.OverwriteChanges, tableNames.Length > 0 ? tableNames : new[] { "Table" });
             }
             return dataSet;
         }
