@@ -81,13 +81,12 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                 }
                 return null;
             }
-            string connString = GetGSqlConnection(provider);
-            var result = _default.GetCachedNamedSqlFactory(connString);
+            string gsqlConnString = GetGSqlConnection(provider);
+            var result = _default.GetCachedNamedSqlFactory(gsqlConnString);
             if (result != null)
             {
                 return result;
             }
-            string gsqlConnString = GetGSqlConnection(provider);
             return _default.InnerGetNamedSqlFactory(gsqlConnString, provider);
         }
 
