@@ -63,7 +63,16 @@ namespace VALRELIO.Runtime.Core.Databases
     /// </summary>
     public static class VALRELIODbProviderFactory
     {
-        internal const string ConfigFileName = "datasource.config";
+        private const string ConfigFileName = "datasource.config";
+
+        /// <summary>
+        /// 配置文件在首次使用时读入一次，文件不存在时为空文档
+        /// </summary>
+        private static readonly Lazy<XDocument> _config = new Lazy<XDocument>(() =>
+        {
+            string file = Path.Combine(VALRELIOConfigurationManager.BizConfigDirectory, ConfigFileName);
+            return File.Exists(file) ? XDocument.Load(file) : new XDocument();
+        });
 
         public static IGTPDbProvider GetDbProvider(string dsName)
         {
@@ -76,12 +85,7 @@ namespace VALRELIO.Runtime.Core.Databases
         /// </summary>
         internal static IEnumerable<IDictionary<string, string>> ReadConfig(string elementName)
         {
-            string file = Path.Combine(VALRELIOConfigurationManager.BizConfigDirectory, ConfigFileName);
-            if (!File.Exists(file))
-            {
-                return Enumerable.Empty<IDictionary<string, string>>();
-            }
-            return XDocument.Load(file).Descendants(elementName).Select(e => (IDictionary<string, string>)e.Elements("property")
+            return _config.Value.Descendants(elementName).Select(e => (IDictionary<string, string>)e.Elements("property")
                 .ToDictionary(p => (string)p.Attribute("name"), p => (string)p.Attribute("value"))).ToList();
         }
 
