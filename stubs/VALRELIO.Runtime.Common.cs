@@ -126,22 +126,10 @@ namespace VALRELIO.Runtime.Common
         protected abstract void DoClean();
 
         protected abstract void DoRefresh();
-
-        internal void Refresh(bool clean)
-        {
-            if (clean)
-            {
-                DoClean();
-            }
-            else
-            {
-                DoRefresh();
-            }
-        }
     }
 
     /// <summary>
-    /// 运行时刷新时逐个刷新登记的对象
+    /// 登记运行时刷新时要刷新的对象（刷新由运行时发起，不在本替身中）
     /// </summary>
     public class RefreshableObjectContainer
     {
@@ -154,14 +142,6 @@ namespace VALRELIO.Runtime.Common
             lock (_objects)
             {
                 _objects.Add(obj);
-            }
-        }
-
-        public void Refresh(bool clean)
-        {
-            lock (_objects)
-            {
-                _objects.ForEach(o => o.Refresh(clean));
             }
         }
     }
