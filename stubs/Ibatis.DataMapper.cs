@@ -480,7 +480,11 @@ namespace Ibatis.DataMapper.MappedStatements
 
         public void ExecuteQueryForList(ISession session, object parameterObject, IList resultObject)
         {
-            Query(session, parameterObject, r => resultObject.Add(MapRow(r, _resultClass, null)) >= 0);
+            Query(session, parameterObject, r =>
+            {
+                resultObject.Add(MapRow(r, _resultClass, null));
+                return true;
+            });
         }
 
         public IList<T> ExecuteQueryForList<T>(ISession session, object parameterObject)
