@@ -560,7 +560,15 @@ namespace VALRELIO.Runtime.GSql.Client.ADO
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            return Execute(c => c.ExecuteReader(behavior));
+            if ((behavior & CommandBehavior.CloseConnection) == 0)
+            {
+                return Execute(c => c.ExecuteReader(behavior));
+            }
+            // 关闭读取器时关闭的是GSql连接，由它决定如何释放原生连接
+            DbDataReader reader = Execute(c => c.ExecuteReader(behavior & ~CommandBehavior.CloseConnection));
+            DbConnection connection = Connection;
+            ((NpgsqlDataReader)reader).ReaderClosed += (sender, e) => connection.Close();
+            return reader;
         }
 
         public override void Prepare()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -397,10 +398,19 @@ namespace VALRELIO.Runtime.DataService
         public static System.Data.IDataReader SelectReader(string dsName, string gsql, params DataParameter[] parameters)
         {
             GSqlConnection conn = ConnectionHelper.GetConnection(dsName);
-            if (conn.State != System.Data.ConnectionState.Open)
-                conn.Open();
-            GSqlCommand command = CreateCommand(conn, gsql, System.Data.CommandType.Text, parameters);
-            return InnerSelectReader(command);
+            try
+            {
+                if (conn.State != System.Data.ConnectionState.Open)
+                    conn.Open();
+                GSqlCommand command = CreateCommand(conn, gsql, System.Data.CommandType.Text, parameters);
+                //关闭读取器时关闭连接
+                return command.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
         }
 
         private static System.Data.IDataReader InnerSelectReader(GSqlCommand command)
@@ -490,7 +500,7 @@ namespace VALRELIO.Runtime.DataService
     internal class VALRELIOSequenceGenerator : ISequenceGenerator
     {
         private string _dataSourceName;
-        private IDictionary<string, SequenceInfoPool> cachedSequences = new Dictionary<string, SequenceInfoPool>(60);
+        private IDictionary<string, SequenceInfoPool> cachedSequences = new ConcurrentDictionary<string, SequenceInfoPool>(Environment.ProcessorCount, 60);
 
         private static IGTPLog log = VALRELIOLogManager.GetLogger<VALRELIOSequenceGenerator>();
         private static readonly ISequenceGenerator _instance = new VALRELIOSequenceGenerator();

@@ -81,6 +81,15 @@ namespace VALRELIO.Runtime.DataService.Tests
                 Assert.True(reader.Read());
                 Assert.Equal("Ann", reader.GetString(0));
             }
+            // 数据源single的连接池只有一个连接：读取器关闭或查询出错后连接都须归还
+            Assert.ThrowsAny<System.Exception>(() => GSqlDataAccess.SelectReader("single", "select * from T_NOWHERE"));
+            for (int i = 0; i < 2; i++)
+            {
+                using (IDataReader reader = GSqlDataAccess.SelectReader("single", "select 1"))
+                {
+                    Assert.True(reader.Read());
+                }
+            }
 
             Assert.Equal(1, GSqlDataAccess.ExecuteNonQuery("default", "delete T_ONESHOT where NAME = :Name;", name));
             Assert.Null(GSqlDataAccess.SelectScalar("default", "select NAME from T_ONESHOT where NAME = 'Ann'"));
@@ -98,6 +107,10 @@ namespace VALRELIO.Runtime.DataService.Tests
                     access.ExecuteNonQuery("insert into T_SCOPE (NAME) values ('Ann')");
                 }
                 GSqlDataAccess.ExecuteNonQuery("default", "insert into T_SCOPE (NAME) values ('Bob')");
+                using (IDataReader reader = GSqlDataAccess.SelectReader("default", "select NAME from T_SCOPE"))
+                {
+                    Assert.True(reader.Read());
+                }
                 Assert.Equal(2L, GSqlDataAccess.SelectScalar("default", "select count(*) from T_SCOPE"));
                 scope.Complete();
             }

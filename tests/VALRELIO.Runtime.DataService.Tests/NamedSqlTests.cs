@@ -55,6 +55,8 @@ namespace VALRELIO.Runtime.DataService.Tests
             IDbCommand command = byName.GetDbCommand("Ann");
             Assert.Contains("NAME = :name", command.CommandText);
             Assert.Equal("Ann", ((IDataParameter)command.Parameters[0]).Value);
+            Assert.Equal(1, command.ExecuteScalar());
+            command.Connection.Close();
 
             INamedSqlMappingFactory factory = NamedSqlMappingFactoryFactory.GetNamedSqlFactory("default", true);
             IGTPDbProvider provider = VALRELIODbProviderFactory.GetDbProvider("default");

@@ -55,6 +55,9 @@ namespace VALRELIO.Runtime.DataService.Tests
     {
         [SelectList("SelectAll")]
         string AllAsText();
+
+        [SelectList("SelectAll")]
+        List<Person> AllAsConcreteList();
     }
 
     public class StrongTypedSqlTests
@@ -83,6 +86,7 @@ namespace VALRELIO.Runtime.DataService.Tests
             Assert.Throws<BindingException>(() => NamedSqlUtils.GetStrongTypedSqlStatement<INotMapped>("default"));
             Assert.Throws<BindingException>(() => NamedSqlUtils.GetStrongTypedSqlStatement<IMissingStatementAttribute>("default").Count());
             Assert.Throws<NotSupportedException>(() => NamedSqlUtils.GetStrongTypedSqlStatement<IUnsupportedListType>("default").AllAsText());
+            Assert.Throws<NotSupportedException>(() => NamedSqlUtils.GetStrongTypedSqlStatement<IUnsupportedListType>("default").AllAsConcreteList());
         }
     }
 }

@@ -49,6 +49,9 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
 
         T QueryForObject<T>(object parameterObject, T resultObject);
 
+        /// <summary>
+        /// 取得准备好的命令；未附加Session时命令的连接保持打开，由调用方关闭
+        /// </summary>
         IDbCommand GetDbCommand(object parameterObject);
     }
 }

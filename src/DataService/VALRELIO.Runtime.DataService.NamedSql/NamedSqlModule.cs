@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using VALRELIO.Runtime.Common;
 using VALRELIO.Runtime.Common.Logging;
@@ -52,7 +53,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         private static readonly NamedSqlMappingFactoryFactory _default = new NamedSqlMappingFactoryFactory();
 
         private IDictionary<string, INamedSqlMappingFactory> _factories =
-            new Dictionary<string, INamedSqlMappingFactory>();
+            new ConcurrentDictionary<string, INamedSqlMappingFactory>();
 
         private IConfigurationEngine _engine;
 

@@ -160,7 +160,22 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
 
         public IDbCommand GetDbCommand(object parameterObject)
         {
-            return Execute((s) => _statement.GetDbCommand(s, parameterObject));
+            if (_session != null)
+            {
+                return Execute((s) => _statement.GetDbCommand(s, parameterObject));
+            }
+            //未附加Session时，临时Session不释放：命令连同打开的连接交给调用方，由调用方关闭连接
+            ISession session = NamedSqlSessionUtils.GetSession(_sessionFactory, _provider, true);
+            try
+            {
+                return _statement.GetDbCommand(session, parameterObject);
+            }
+            catch (Exception ex)
+            {
+                logger.WriteTraceLog(LogLevel.Error, ex.Message);
+                NamedSqlSessionUtils.ReleaseSession(session, _sessionFactory, _provider);
+                throw new DataMapperException(ex.Message, ex, _statement.Id);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -203,7 +204,7 @@ namespace VALRELIO.Runtime.NamedSql.Bindings
         private global::Ibatis.DataMapper.Session.ISessionFactory _sessionFactory;
         private VALRELIO.Runtime.NamedSql.Ibatis.INamedSqlMappingFactory _mappingFactory;
         internal string _defaultNamespace;
-        private static Dictionary<Type, Dictionary<MethodInfo, MapperInfo>> _mapperCache = new Dictionary<Type, Dictionary<MethodInfo, MapperInfo>>();
+        private static IDictionary<Type, Dictionary<MethodInfo, MapperInfo>> _mapperCache = new ConcurrentDictionary<Type, Dictionary<MethodInfo, MapperInfo>>();
         VALRELIO.Runtime.Core.Databases.IGTPDbProvider _provider;
         #region IMethodInterceptor 成员
 
@@ -285,6 +286,11 @@ namespace VALRELIO.Runtime.NamedSql.Bindings
                                     System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(genericArgType);
                                     executor.QueryForList(parameters, list);
                                     result = list;
+                                }
+                                else
+                                {
+                                    logger.WriteTraceLog(VALRELIO.Runtime.Common.Logging.LogLevel.Error, "使用了列表查询不支持的结果类型");
+                                    throw new NotSupportedException("使用了列表查询不支持的结果类型");
                                 }
                             }
                             else
