@@ -560,14 +560,13 @@ namespace VALRELIO.Runtime.GSql.Client.ADO
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            if ((behavior & CommandBehavior.CloseConnection) == 0)
-            {
-                return Execute(c => c.ExecuteReader(behavior));
-            }
-            // 关闭读取器时关闭的是GSql连接，由它决定如何释放原生连接
+            // CloseConnection不交给原生读取器：关闭读取器时关闭的是GSql连接，由它决定如何释放原生连接
             DbDataReader reader = Execute(c => c.ExecuteReader(behavior & ~CommandBehavior.CloseConnection));
-            DbConnection connection = Connection;
-            ((NpgsqlDataReader)reader).ReaderClosed += (sender, e) => connection.Close();
+            if ((behavior & CommandBehavior.CloseConnection) != 0)
+            {
+                DbConnection connection = Connection;
+                ((NpgsqlDataReader)reader).ReaderClosed += (sender, e) => connection.Close();
+            }
             return reader;
         }
 
