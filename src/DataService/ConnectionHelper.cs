@@ -121,12 +121,12 @@ namespace VALRELIO.Runtime.DataService
         {
 
         }
-        private DataParameter(string name, object value, GSqlDbType gsqlGSqlDbType, System.Data.DbType dbType, System.Data.ParameterDirection direction)
+        private DataParameter(string name, object value, GSqlDbType gSqlDbType, System.Data.DbType dbType, System.Data.ParameterDirection direction)
         {
             _paramSize = 0;
             _paramName = name;
             _paramValue = value;
-            _gSqlDbType = gsqlGSqlDbType;
+            _gSqlDbType = gSqlDbType;
             _dbType = dbType;
             _direction = direction;
         }

@@ -18,7 +18,7 @@ namespace VALRELIO.Runtime.DataService
     {
         #region Private member variable
         private GSqlConnection _connection;
-        private static readonly IGTPLog loggger = VALRELIOLogManager.GetLogger<GSqlDataAccess>();
+        private static readonly IGTPLog logger = VALRELIOLogManager.GetLogger<GSqlDataAccess>();
         #endregion
 
         #region Protected methods
@@ -66,7 +66,7 @@ namespace VALRELIO.Runtime.DataService
         {
             if (_connection.State != System.Data.ConnectionState.Open)
             {
-                loggger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接处理关闭状态，不能执行任何与数据库相关的操作");
+                logger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接处理关闭状态，不能执行任何与数据库相关的操作");
                 throw new GSqlException("[GSqlDataAccess] 当前数据库连接处理关闭状态，不能执行任何与数据库相关的操作");
             }
         }
@@ -75,7 +75,7 @@ namespace VALRELIO.Runtime.DataService
         {
             if (_connection.State != System.Data.ConnectionState.Closed)
             {
-                loggger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接已打开不需要再次Open");
+                logger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接已打开不需要再次Open");
                 throw new GSqlException("[GSqlDataAccess] 当前数据库连接已打开不需要再次Open");
             }
         }
@@ -119,7 +119,7 @@ namespace VALRELIO.Runtime.DataService
             CheckConnectionOpen();
             if (_transaction == null)
             {
-                loggger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接上没有事务，不能执行提交操作");
+                logger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接上没有事务，不能执行提交操作");
                 throw new GSqlException("[GSqlDataAccess] 当前数据库连接上没有事务，不能执行提交操作");
             }
 
@@ -141,7 +141,7 @@ namespace VALRELIO.Runtime.DataService
             CheckConnectionOpen();
             if (_transaction == null)
             {
-                loggger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接上没有事务，不能执行提交操作");
+                logger.WriteTraceLog(LogLevel.Debug, "[GSqlDataAccess] 当前数据库连接上没有事务，不能执行提交操作");
                 throw new GSqlException("[GSqlDataAccess] 当前数据库连接上没有事务，不能执行提交操作");
             }
 
@@ -348,7 +348,7 @@ namespace VALRELIO.Runtime.DataService
             }
         }
 
-        private static void FillOutoutParameterValues(GSqlCommand command, DataParameter[] parameters)
+        private static void FillOutputParameterValues(GSqlCommand command, DataParameter[] parameters)
         {
             if (parameters != null && parameters.Length > 0)
             {
@@ -390,7 +390,7 @@ namespace VALRELIO.Runtime.DataService
             adapter.SelectCommand = command.NativeCommand;
             adapter.Fill(dataSet);
 
-            FillOutoutParameterValues(command, parameters);
+            FillOutputParameterValues(command, parameters);
 
             return dataSet;
         }
@@ -460,7 +460,7 @@ namespace VALRELIO.Runtime.DataService
         {
             int result = command.ExecuteNonQuery();
 
-            FillOutoutParameterValues(command, parameters);
+            FillOutputParameterValues(command, parameters);
 
             return result;
         }
@@ -485,7 +485,7 @@ namespace VALRELIO.Runtime.DataService
         {
             object o = command.ExecuteScalar();
 
-            FillOutoutParameterValues(command, parameters);
+            FillOutputParameterValues(command, parameters);
 
             if (o == DBNull.Value)
                 o = null;

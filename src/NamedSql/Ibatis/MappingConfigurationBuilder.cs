@@ -146,7 +146,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         private void LoadSqlMapConfig(IConfigurationStore store)
         {
             // load SqlMapConfig.
-            var _configProcessor = new XmlConfigProcessor();
+            var configProcessor = new XmlConfigProcessor();
             var configXmlWithTypeAlias = "SqlMapConfig-withTypeAlias.xml";
             var configXmlWithoutTypeAlias = @"SqlMapConfig-withoutTypeAlias.xml";
 
@@ -159,7 +159,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                 "VALRELIO.Runtime.DataService.Ibatis." + fileName))
             {
                 var rw = new XmlTextReader(stream);
-                _configProcessor.Process(rw, store);
+                configProcessor.Process(rw, store);
             }
         }
         #endregion

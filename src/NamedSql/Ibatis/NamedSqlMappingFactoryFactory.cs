@@ -45,7 +45,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         private const string TYPE_SQLMAPLOADERFROMMETADATARESOURCE =
             "VALRELIO.Runtime.EntityService.Ibatis.SqlMapLoaderFromMetadataResource,VALRELIO.Runtime.EntityService";
 
-        private const string TYPE_SQLMAPLOADERFROMFROMFILE =
+        private const string TYPE_SQLMAPLOADERFROMFILE =
             "VALRELIO.Runtime.NamedSql.Ibatis.SqlMapLoaderFromFile,VALRELIO.Runtime.DataService";
 
         private static readonly IGTPLog logger = VALRELIOLogManager.GetLogger<NamedSqlMappingFactoryFactory>();
@@ -82,7 +82,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                 }
                 return null;
             }
-            string gsqlConnString = GetGSqlConnection(provider);
+            string gsqlConnString = GetGSqlConnectionString(provider);
             var result = _default.GetCachedNamedSqlFactory(gsqlConnString);
             if (result != null)
             {
@@ -91,10 +91,10 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             return _default.InnerGetNamedSqlFactory(gsqlConnString, provider);
         }
 
-        private INamedSqlMappingFactory GetCachedNamedSqlFactory(string nativeConnString)
+        private INamedSqlMappingFactory GetCachedNamedSqlFactory(string gSqlConnectionString)
         {
             INamedSqlMappingFactory factory = null;
-            if (_factories.TryGetValue(nativeConnString, out factory))
+            if (_factories.TryGetValue(gSqlConnectionString, out factory))
             {
                 return factory;
             }
@@ -126,7 +126,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             return factory;
         }
 
-        private static string GetGSqlConnection(IGTPDbProvider provider)
+        private static string GetGSqlConnectionString(IGTPDbProvider provider)
         {
             string gsqlConnString = null;
             gsqlConnString = new GSqlConnectionStringBuilder
@@ -189,7 +189,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             types.Add(RuntimeResolver.ResolveRuntimeType(TYPE_SQLMAPLOADERFROMENTITY, false));
             types.Add(RuntimeResolver.ResolveRuntimeType(TYPE_SQLMAPLOADERFROMSYS, false));
             types.Add(RuntimeResolver.ResolveRuntimeType(TYPE_SQLMAPLOADERFROMMETADATARESOURCE, false));
-            types.Add(RuntimeResolver.ResolveRuntimeType(TYPE_SQLMAPLOADERFROMFROMFILE, false));
+            types.Add(RuntimeResolver.ResolveRuntimeType(TYPE_SQLMAPLOADERFROMFILE, false));
             foreach (Type type in types)
             {
                 if (type == null)
