@@ -68,26 +68,20 @@ namespace VALRELIO.Runtime.DataService
 
         internal static string GetGSqlConnectionString(IGTPDbProvider provider)
         {
-            string connectionString = null;
-
             GSqlConnectionStringBuilder builder = new GSqlConnectionStringBuilder();
             builder.NativeConnectionString = provider.ConnectionString;
             builder.NativeProvider = provider.ProviderName;
             builder.TranslateMode = "TRANSLATE";
             builder.NativeDBType = provider.DatabaseType;
 
-            connectionString = builder.ToString();
-
-
-            return connectionString;
+            return builder.ToString();
         }
 
 
         public static void DisposeConnection(IDbConnection connection, IGTPDbProvider provider)
         {
-            if (connection is GSqlConnectionWrapper)
+            if (connection is GSqlConnectionWrapper wrapper)
             {
-                GSqlConnectionWrapper wrapper = (connection as GSqlConnectionWrapper);
                 connection = wrapper.NativeConnection;
             }
             ConnectionUtils.DisposeConnection(connection, provider);

@@ -29,7 +29,7 @@ namespace VALRELIO.Runtime.DataService
         /// <summary>
         /// dataSourceName
         /// </summary>
-        public new string DataSourceName
+        public string DataSourceName
         {
             get { return _dataSourceName; }
         }
@@ -50,9 +50,7 @@ namespace VALRELIO.Runtime.DataService
 
         public override void Open()
         {
-            
-            IGTPDbProvider dbProvider = _provider;
-            this.NativeConnection = (System.Data.Common.DbConnection)ConnectionUtils.GetConnection(dbProvider);
+            this.NativeConnection = (System.Data.Common.DbConnection)ConnectionUtils.GetConnection(_provider);
 
             base.Open();
         }

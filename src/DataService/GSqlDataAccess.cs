@@ -227,12 +227,10 @@ namespace VALRELIO.Runtime.DataService
 
         private GSqlCommand InitTransaction(GSqlCommand command)
         {
-            GSqlTransaction transaction = this._transaction;
-            if (transaction != null)
-                command.Transaction = transaction;
-            else if (_connection is GSqlConnectionWrapper)
+            if (_transaction != null)
+                command.Transaction = _transaction;
+            else if (_connection is GSqlConnectionWrapper connection)
             {
-                var connection = _connection as GSqlConnectionWrapper;
                 var systemTransaction = (DbTransaction)ConnectionHelper.GetAdoTransaction(connection.DataSourceName);
                 if (systemTransaction != null)
                     command.Transaction = GSqlTransaction.FromNativeTransaction(connection, systemTransaction);
@@ -369,7 +367,7 @@ namespace VALRELIO.Runtime.DataService
 
         public static System.Data.DataSet SelectDataSet(string dsName, string gsql, params DataParameter[] parameters)
         {
-            var connection = (GSqlConnection)ConnectionHelper.GetConnection(dsName);
+            var connection = ConnectionHelper.GetConnection(dsName);
             try
             {
                 if (connection.State != System.Data.ConnectionState.Open)
@@ -415,8 +413,7 @@ namespace VALRELIO.Runtime.DataService
 
         private static System.Data.IDataReader InnerSelectReader(GSqlCommand command)
         {
-            System.Data.IDataReader reader = command.ExecuteReader();
-            return reader;
+            return command.ExecuteReader();
         }
 
         public static int ExecuteNonQuery(string dsName, string gsql, params DataParameter[] parameters)

@@ -29,8 +29,7 @@ namespace VALRELIO.Runtime.DataService
             if (cw == null)
                 throw new VALRELIO.Runtime.Config.VALRELIOConfigurationException("000033$NOT_FOUND_DATASOURCE_CONFIG", new object[] { dsName });
 
-            GSqlDataAccess gsqlmanager = new GSqlDataAccess(cw);
-            return gsqlmanager;
+            return new GSqlDataAccess(cw);
         }
     }
 }

@@ -80,8 +80,7 @@ namespace VALRELIO.Runtime.NamedSql
                 throw new VALRELIOConfigurationException("000025$CONFIG_IS_NULL");
             }
             NamedSqlConfigSection nameSql = null;
-            bool isExist = config.IsExistSection(NAMED_SQL);
-            if (!isExist)
+            if (!config.IsExistSection(NAMED_SQL))
             {
                 logger.WriteSystemLog(LogLevel.Warning,
                     String.Format("配置文件中未找到系统配置组:{0}。不进行任何配置操作。", NAMED_SQL));

@@ -240,7 +240,7 @@ namespace VALRELIO.Runtime.NamedSql.Bindings
                         {
                             IbatisParameterInfo parameterInfo = mapperInfo.Parameters[i];
 
-                            parameters.Add(parameterInfo.ParameterName, ((object[])invocation.Arguments)[i]);
+                            parameters.Add(parameterInfo.ParameterName, arguments[i]);
                         }
                     }
                 }
@@ -429,10 +429,8 @@ namespace VALRELIO.Runtime.NamedSql.Bindings
                     MapperType = mapperType
                 };
 
-                if (attribute is SelectListAttribute)
+                if (attribute is SelectListAttribute selectListAttribute)
                 {
-                    SelectListAttribute selectListAttribute = attribute as SelectListAttribute;
-
                     mapperInfo.KeyProperty = selectListAttribute.KeyProperty;
                     mapperInfo.ValueProperty = selectListAttribute.ValueProperty;
                 }

@@ -126,7 +126,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                         {
                             logger.WriteExceptionLog(ex, m => m("加载Ibatis配置文件出错,加载器类型：{0},加载对象名称:{1}",
                                 ld.GetType().FullName, srcName));
-                            throw new VALRELIONamedSqlException(ex, "000003$OBJECT_CONVERT_TO_IBATIS_MAPPER_ERROR", srcName, ld.GetType().FullName);
+                            throw new VALRELIONamedSqlException(ex, NamedSqlErrorCode.OBJECT_CONVERT_TO_IBATIS_MAPPER_ERROR, srcName, ld.GetType().FullName);
                         }
                     };
                 }

@@ -27,8 +27,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         TInterface IMapperFactory.GetMapper<TInterface>()
         {
             IModelStore modelStore = (_defaultMapperFactory.DataMapper as IModelStoreAccessor).ModelStore;
-            ISessionFactory sessionFactory = modelStore.SessionFactory;
-            return SqlStatementMappingInterceptor.Interceptor<TInterface>(this, sessionFactory, _provider);
+            return SqlStatementMappingInterceptor.Interceptor<TInterface>(this, modelStore.SessionFactory, _provider);
         }
 
         IDataMapper IDataMapperAccessor.DataMapper
@@ -44,12 +43,10 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
 
         public ISqlStatementExecutor GetExecutor(string sqlId)
         {
-            ISessionFactory sessionFactory = null;
             IModelStore modelStore = (_defaultMapperFactory.DataMapper as IModelStoreAccessor).ModelStore;
             IMappedStatement statement = modelStore.GetMappedStatement(sqlId);
-            sessionFactory = modelStore.SessionFactory;
 
-            return new SqlStatementExecutor(sessionFactory, _provider, statement);
+            return new SqlStatementExecutor(modelStore.SessionFactory, _provider, statement);
         }
 
 
@@ -58,8 +55,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             get
             {
                 IModelStore modelStore = (_defaultMapperFactory.DataMapper as IModelStoreAccessor).ModelStore;
-                ISessionFactory sessionFactory = modelStore.SessionFactory;
-                return sessionFactory;
+                return modelStore.SessionFactory;
             }
         }
     }

@@ -107,8 +107,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             //线程安全地创建接口映射对象
             if (!_factories.TryGetValue(gSqlConnectionString, out factory))
             {
-                var lockFactory = _factories;
-                lock (lockFactory)
+                lock (_factories)
                 {
                     if (!_factories.TryGetValue(gSqlConnectionString, out factory))
                     {
@@ -116,9 +115,8 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                         _engine.ConfigurationSetting.DataSource =
                             new DataSource(provider.DataSourceName, gSqlConnectionString, -1, new GSqlDbProvider());
                         IMapperFactory mapperFactory = _engine.BuildMapperFactory();
-                        factory = (mapperFactory is NamedSqlMappingFactory)
-                            ? (NamedSqlMappingFactory)mapperFactory
-                            : new NamedSqlMappingFactory((DefaultMapperFactory)mapperFactory, provider, _engine);
+                        factory = mapperFactory as NamedSqlMappingFactory
+                            ?? new NamedSqlMappingFactory((DefaultMapperFactory)mapperFactory, provider, _engine);
                         _factories.Add(gSqlConnectionString, factory);
                     }
                 }
@@ -128,15 +126,13 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
 
         private static string GetGSqlConnectionString(IGTPDbProvider provider)
         {
-            string gsqlConnString = null;
-            gsqlConnString = new GSqlConnectionStringBuilder
+            return new GSqlConnectionStringBuilder
             {
                 NativeConnectionString = provider.ConnectionString,
                 NativeProvider = provider.ProviderName,
                 TranslateMode = "TRANSLATE",
                 NativeDBType = provider.DatabaseType
             }.ToString();
-            return gsqlConnString;
         }
 
         protected override void DoClean()
