@@ -276,22 +276,14 @@ namespace VALRELIO.Runtime.NamedSql.Bindings
                                 executor.QueryForList(parameters, list);
                                 result = list;
                             }
-                            else if (resultType.IsGenericType)
+                            //判断是否为IList<T>类型
+                            else if (resultType.IsGenericType
+                                && typeof(System.Collections.Generic.IList<>) == resultType.GetGenericTypeDefinition())
                             {
-                                //判断是否为IList<T>类型
-                                Type genericType = resultType.GetGenericTypeDefinition();
-                                if (typeof(System.Collections.Generic.IList<>) == genericType)
-                                {
-                                    Type genericArgType = typeof(List<>).MakeGenericType(resultType.GetGenericArguments());
-                                    System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(genericArgType);
-                                    executor.QueryForList(parameters, list);
-                                    result = list;
-                                }
-                                else
-                                {
-                                    logger.WriteTraceLog(VALRELIO.Runtime.Common.Logging.LogLevel.Error, "使用了列表查询不支持的结果类型");
-                                    throw new NotSupportedException("使用了列表查询不支持的结果类型");
-                                }
+                                Type genericArgType = typeof(List<>).MakeGenericType(resultType.GetGenericArguments());
+                                System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(genericArgType);
+                                executor.QueryForList(parameters, list);
+                                result = list;
                             }
                             else
                             {
