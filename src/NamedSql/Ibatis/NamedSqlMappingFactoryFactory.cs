@@ -7,7 +7,7 @@ using VALRELIO.Runtime.Config;
 using VALRELIO.Runtime.Config.Runtime;
 using VALRELIO.Runtime.Core;
 using VALRELIO.Runtime.Core.Databases;
-using VALRELIO.Runtime.GSql.Client.ADO;
+using VALRELIO.Runtime.DataService;
 using Ibatis.Common.Data;
 using Ibatis.Common.Utilities;
 using Ibatis.Common.Utilities.Objects.Members;
@@ -82,7 +82,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                 }
                 return null;
             }
-            string gsqlConnString = GetGSqlConnectionString(provider);
+            string gsqlConnString = ConnectionHelper.GetGSqlConnectionString(provider);
             var result = _default.GetCachedNamedSqlFactory(gsqlConnString);
             if (result != null)
             {
@@ -122,17 +122,6 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
                 }
             }
             return factory;
-        }
-
-        private static string GetGSqlConnectionString(IGTPDbProvider provider)
-        {
-            return new GSqlConnectionStringBuilder
-            {
-                NativeConnectionString = provider.ConnectionString,
-                NativeProvider = provider.ProviderName,
-                TranslateMode = "TRANSLATE",
-                NativeDBType = provider.DatabaseType
-            }.ToString();
         }
 
         protected override void DoClean()
