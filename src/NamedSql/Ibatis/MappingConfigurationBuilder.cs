@@ -135,11 +135,10 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         }
         private Action CreateSaveTask(XmlDocument doc, string fileName)
         {
-            Action action = new Action(delegate()
+            return new Action(delegate()
                 {
                     doc.Save(fileName);
                 });
-            return action;
         }
 
 
@@ -148,7 +147,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             // load SqlMapConfig.
             var configProcessor = new XmlConfigProcessor();
             var configXmlWithTypeAlias = "SqlMapConfig-withTypeAlias.xml";
-            var configXmlWithoutTypeAlias = @"SqlMapConfig-withoutTypeAlias.xml";
+            var configXmlWithoutTypeAlias = "SqlMapConfig-withoutTypeAlias.xml";
 
             var clrType = RuntimeResolver.ResolveRuntimeType(
                 "VALRELIO.Runtime.EntityService.Ibatis.TypeHandlers.BoolTrueFalseCallback, VALRELIO.Runtime.EntityService", false);

@@ -33,7 +33,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
         private const string TYPE_GETACCESSORFACTORY =
             "VALRELIO.Runtime.EntityService.Ibatis.Properties.GDOPropertyGetAccessorFactory,VALRELIO.Runtime.EntityService";
 
-        private const string TYPE_GTPMETADATARUNTIMERESOLVER =
+        private const string TYPE_VALRELIOMETADATARUNTIMERESOLVER =
             "VALRELIO.Runtime.EntityService.Ibatis.VALRELIOMetadataRuntimeResolver,VALRELIO.Runtime.EntityService";
 
         private const string TYPE_SQLMAPLOADERFROMENTITY =
@@ -196,7 +196,7 @@ namespace VALRELIO.Runtime.NamedSql.Ibatis
             }
             if (resolver == null)
             {
-                resolver = RuntimeResolver.ResolveRuntimeType(TYPE_GTPMETADATARUNTIMERESOLVER, false);
+                resolver = RuntimeResolver.ResolveRuntimeType(TYPE_VALRELIOMETADATARUNTIMERESOLVER, false);
             }
             if (resolver != null)
             {
